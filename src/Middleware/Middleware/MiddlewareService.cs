@@ -12,6 +12,8 @@ using Service.Configuration;
 using Service.Configuration.Enums;
 using Service.CreditHandler;
 using Service.Device;
+using Service.Middleware.Event;
+using Service.Middleware.Model;
 using Service.Session;
 using Service.TemperatureMonitor;
 using Common;

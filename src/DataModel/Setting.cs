@@ -1,0 +1,8 @@
+namespace DataModel
+{
+    public class Setting
+    {
+        public string Name { get; set; }
+        public string Value { get; set; }
+    }
+}

@@ -1,0 +1,8 @@
+namespace Service.Configuration.Enums
+{
+    public enum AdvertisementTypes
+    {
+        Image = 1,
+        Video = 2
+    }
+}

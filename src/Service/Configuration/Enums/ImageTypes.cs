@@ -1,0 +1,8 @@
+namespace Service.Configuration.Enums
+{
+    public enum ImageTypes
+    {
+        Thumbnail,
+        Large
+    }
+}

@@ -1,0 +1,9 @@
+namespace Service.Configuration.Enums
+{
+    public enum PaymentTypes
+    {
+        Cash = 1,
+        Credit = 2,
+        Badge = 3
+    }
+}

@@ -1,0 +1,27 @@
+namespace Service.Configuration
+{
+    public static class SettingNames
+    {
+        public const string NAME = "NAME";
+        public const string EQUIPMENT_TYPE_ID = "EQUIPMENT_TYPE_ID";
+        public const string MIDDLEWARE_APIKEY = "MIDDLEWARE_APIKEY";
+        public const string MIDDLEWARE_URI = "MIDDLEWARE_URI";
+        public const string MIDDLEWARE_THREADPAUSEDURATION = "MIDDLEWARE_THREADPAUSEDURATION";
+        public const string MIDDLEWARE_ERRORCOUNTTOREBOOT = "MIDDLEWARE_ERRORCOUNTTOREBOOT";
+        public const string MIDDLEWARE_PROVISIONING = "MIDDLEWARE_PROVISIONING";
+        public const string MIDDLEWARE_SENDHEARTBEAT = "MIDDLEWARE_SENDHEARTBEAT";
+        public const string MIDDLEWARE_UPDATEPRODUCTS = "MIDDLEWARE_UPDATEPRODUCTS";
+        public const string MIDDLEWARE_UPDATELOCATION = "MIDDLEWARE_UPDATELOCATION";
+        public const string MIDDLEWARE_SENDSALES = "MIDDLEWARE_SENDSALES";
+        public const string MIDDLEWARE_SENDCOLLECTIONS = "MIDDLEWARE_SENDCOLLECTIONS";
+        public const string MIDDLEWARE_SENDMESSAGES = "MIDDLEWARE_SENDMESSAGES";
+        public const string MIDDLEWARE_UPDATEADVERTISEMENTS = "MIDDLEWARE_UPDATEADVERTISEMENTS";
+        public const string MIDDLEWARE_SENDRELOADS = "MIDDLEWARE_SENDRELOADS";
+        public const string MIDDLEWARE_UPDATEPROMOTIONS = "MIDDLEWARE_UPDATEPROMOTIONS";
+        public const string MIDDLEWARE_UPDATENETWORKUSAGE = "MIDDLEWARE_UPDATENETWORKUSAGE";
+        public const string SENSORBOARD_PORT = "SENSORBOARD_PORT";
+        public const string CASTLES_IPADDRESS = "CASTLES_IPADDRESS";
+        public const string INGENICO_PORT = "INGENICO_PORT";
+        public const string TEMPERATURE_LOCKOUT = "TEMPERATURE_LOCKOUT";
+    }
+}

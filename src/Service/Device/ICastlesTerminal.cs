@@ -1,0 +1,9 @@
+namespace Service.Device
+{
+    public interface ICastlesTerminal
+    {
+        bool Offline { get; }
+        string SerialNumber { get; }
+        string IpAddress { get; }
+    }
+}

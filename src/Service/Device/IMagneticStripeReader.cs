@@ -1,0 +1,7 @@
+namespace Service.Device
+{
+    public interface IMagneticStripeReader
+    {
+        void RebootTerminal();
+    }
+}

@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace Service.TemperatureMonitor
+{
+    public interface ITemperatureMonitorService
+    {
+        Dictionary<string, decimal> GetTemperatures();
+    }
+}
