@@ -160,7 +160,9 @@ namespace MiddlewareServer
 
         private static void Save(string path, JsonObject equipment)
         {
-            File.WriteAllText(path, equipment.ToJsonString(new JsonSerializerOptions { WriteIndented = true, Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping }));
+            // Written whole and then moved, so that a reader never sees half a file.
+            File.WriteAllText(path + ".tmp", equipment.ToJsonString(new JsonSerializerOptions { WriteIndented = true, Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping }));
+            File.Move(path + ".tmp", path, true);
         }
     }
 }
