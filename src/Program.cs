@@ -26,7 +26,7 @@ namespace Backend
             string settingsPath = args.Length > 0 ? args[0] : Path.Combine(AppContext.BaseDirectory, "settings.json");
             var exitCode = new TaskCompletionSource<int>();
             var serviceLock = new object();
-            MiddlewareService service = null;
+            IMiddlewareService service = null;
 
             void Start()
             {
@@ -36,7 +36,7 @@ namespace Backend
                     service.SoftReboot += (sender, e) =>
                     {
                         logger.Info("Soft reboot: restarting the Middleware Service");
-                        ((MiddlewareService)sender).Stop();
+                        ((IMiddlewareService)sender).Stop();
                         Start();
                     };
                     service.Reboot += (sender, e) =>

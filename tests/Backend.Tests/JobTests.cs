@@ -208,7 +208,7 @@ namespace Backend.Tests
             service.Stop();
 
             var collections = kiosk.Equipment["cash"].Select(x => string.Join(",", x["Denominations"].Select(y => $"{(decimal)y["Denomination"]}x{y["Quantity"]}")));
-            Assert.Equal(new[] { "20x2", "5x2,10x1" }, collections.OrderByDescending(x => x.Length == 4));
+            Assert.Equal(new[] { "20x2", "5x2,10x1" }, collections.OrderBy(x => x, StringComparer.Ordinal));
         }
 
         [Fact]

@@ -61,7 +61,8 @@ namespace Backend.Tests
             equipment["apiKey"] = ApiKey;
             equipment["tag"] = Name;
             EquipmentPath = Path.Combine(ServerFolder, Name + ".json");
-            File.WriteAllText(EquipmentPath, equipment.ToString());
+            File.WriteAllText(EquipmentPath + ".tmp", equipment.ToString());
+            File.Move(EquipmentPath + ".tmp", EquipmentPath);
         }
 
         /// <summary>
