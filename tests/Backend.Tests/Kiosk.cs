@@ -82,7 +82,12 @@ namespace Backend.Tests
 
         public void Seed(params object[] entities)
         {
-            using (var store = new EquipmentContext(DatabasePath))
+            Seed(DatabasePath, entities);
+        }
+
+        public static void Seed(string databasePath, params object[] entities)
+        {
+            using (var store = new EquipmentContext(databasePath))
             {
                 store.AddRange(entities);
                 store.SaveChanges();

@@ -22,19 +22,10 @@ namespace Backend.Tests
             repository = new EquipmentRepositorySqlite(databasePath);
         }
 
-        private void Seed(params object[] entities)
-        {
-            using (var store = new EquipmentContext(databasePath))
-            {
-                store.AddRange(entities);
-                store.SaveChanges();
-            }
-        }
-
         [Fact]
         public void SaleMarkedCompleteIsNotPendingAgain()
         {
-            Seed(new Sale() { TransactionId = "1", SaleItems = new List<SaleItem>() { new SaleItem() { ProductCode = "A" } } },
+            Kiosk.Seed(databasePath, new Sale() { TransactionId = "1", SaleItems = new List<SaleItem>() { new SaleItem() { ProductCode = "A" } } },
                 new Sale() { TransactionId = "2", SaleItems = new List<SaleItem>() });
 
             var pending = repository.GetAllPendingSales();
@@ -47,7 +38,7 @@ namespace Backend.Tests
         [Fact]
         public void CollectedBillsArePendingUntilMarked()
         {
-            Seed(new Bill() { Denomination = 5 }, new Bill() { Denomination = 10 });
+            Kiosk.Seed(databasePath, new Bill() { Denomination = 5 }, new Bill() { Denomination = 10 });
             Assert.Empty(repository.GetPendingCollections());
             Assert.Equal(DateTime.MinValue, repository.GetLastCollection());
 
@@ -71,7 +62,7 @@ namespace Backend.Tests
         [Fact]
         public void CheckRemovePromotionsDropsTheEndedOnes()
         {
-            Seed(new Promotion() { PromotionCode = 1, EndDate = DateTime.Today.AddDays(-1), PromotionProducts = new List<PromotionProduct>() { new PromotionProduct() { ProductCode = "A" } } },
+            Kiosk.Seed(databasePath, new Promotion() { PromotionCode = 1, EndDate = DateTime.Today.AddDays(-1), PromotionProducts = new List<PromotionProduct>() { new PromotionProduct() { ProductCode = "A" } } },
                 new Promotion() { PromotionCode = 2, EndDate = DateTime.Today.AddDays(1) });
 
             repository.CheckRemovePromotions();
