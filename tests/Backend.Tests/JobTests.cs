@@ -7,7 +7,11 @@ using System.Threading.Tasks;
 using Common;
 using DataModel;
 using DataModel.Repositories;
+using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json.Linq;
+using NLog;
+using NLog.Config;
+using NLog.Targets;
 using Service.Configuration;
 using Service.Configuration.Enums;
 using Service.CreditHandler;
@@ -139,14 +143,20 @@ namespace Backend.Tests
         {
             var image = new ProductImageDTO() { ProductCode = "P1", ImageType = "Thumbnail", MimeType = "image/png", LastUpdated = DateTime.Now, Data = new byte[] { 1, 2, 3 } };
             var invalid = new ProductImageDTO() { ProductCode = "P1", ImageType = "Hologram", Data = new byte[] { 4 } };
-            var kiosk = new Kiosk(new { productimages = new[] { image, invalid } });
+            var updated = new ProductImageDTO() { ProductCode = "P2", ImageType = "Thumbnail", MimeType = "image/png", LastUpdated = DateTime.Now, Data = new byte[] { 5 } };
+            var kiosk = new Kiosk(new { productimages = new[] { image, invalid, updated } });
             var service = kiosk.Build().Service;
+            kiosk.Seed(new ProductImage() { ProductCode = "P2", ImageType = "Thumbnail", LastUpdated = updated.LastUpdated.AddDays(-1), DataFileId = "old" }, new DataFile() { Id = "old", Data = new byte[] { 6 } });
 
             service.UpdateProductImages();
 
-            var stored = new EquipmentRepositorySqlite(kiosk.DatabasePath).GetProductImage("P1", ImageTypes.Thumbnail);
-            Assert.Equal(image.Data, stored.DataFile.Data);
-            Assert.Equal(1, kiosk.Query(x => x.ProductImages.Count()));
+            var repository = new EquipmentRepositorySqlite(kiosk.DatabasePath);
+            Assert.Equal(image.Data, repository.GetProductImage("P1", ImageTypes.Thumbnail).DataFile.Data);
+            var refreshed = repository.GetProductImage("P2", ImageTypes.Thumbnail);
+            Assert.Equal(updated.LastUpdated, refreshed.LastUpdated);
+            Assert.Equal(updated.Data, refreshed.DataFile.Data);
+            Assert.Null(repository.GetDataFile("old"));
+            Assert.Equal(2, kiosk.Query(x => x.ProductImages.Count()));
         }
 
         [Fact]
@@ -209,6 +219,23 @@ namespace Backend.Tests
 
             var collections = kiosk.Equipment["cash"].Select(x => string.Join(",", x["Denominations"].Select(y => $"{(decimal)y["Denomination"]}x{y["Quantity"]}")));
             Assert.Equal(new[] { "20x2", "5x2,10x1" }, collections.OrderBy(x => x, StringComparer.Ordinal));
+        }
+
+        [Fact]
+        public void CashCollectionsWaitAfterAnError()
+        {
+            var kiosk = new Kiosk();
+            var service = kiosk.Build().Service;
+            kiosk.Query(x => x.Database.ExecuteSqlRaw("INSERT INTO Bills (Denomination, CollectionDate, Posted) VALUES (5, 'unreadable', 0)"));
+            var errors = new MemoryTarget() { Layout = "${message}" };
+            var logging = LogManager.Configuration ?? new LoggingConfiguration();
+            logging.AddRuleForOneLevel(LogLevel.Error, errors, typeof(MiddlewareService).FullName);
+            LogManager.Configuration = logging;
+            service.cts = new CancellationTokenSource(TimeSpan.FromSeconds(1));
+
+            service.RunPostCollections(TimeSpan.FromHours(1));
+
+            Assert.Single(errors.Logs.ToList(), x => x.Contains("Cash Collections"));
         }
 
         [Fact]

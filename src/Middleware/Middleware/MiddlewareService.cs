@@ -632,6 +632,8 @@ namespace Service.Middleware
                                     ProductImageDTO productImg = client.GetProductImage(httpClient, name, productImage.ProductCode, productImage.ImageType);
                                     if(productImg != null)
                                     {
+                                        repository.RemoveDataFile(localProductImage.DataFile);
+                                        localProductImage.LastUpdated = productImage.LastUpdated;
                                         localProductImage.DataFileId = Guid.NewGuid().ToString();
                                         repository.UpsertDataFile(new DataModel.DataFile()
                                         {
@@ -836,12 +838,12 @@ namespace Service.Middleware
                             }
                         }
                     }
-                    cts.Token.WaitHandle.WaitOne(interval);
                 }
                 catch (Exception ex)
                 {
                     logger.Error(ex, "MiddlewareService - An unhandled exception has occured while posting Cash Collections");
                 }
+                cts.Token.WaitHandle.WaitOne(interval);
             }
         }
 
