@@ -210,9 +210,9 @@ namespace Service.Middleware
                             request.Headers.Add("x-api-key", apiKey);
 
                             if (httpClient == null) httpClient = client;
-                            var getDisplayogramAsync = httpClient.SendAsync(request, HttpCompletionOption.ResponseContentRead);
-                            getDisplayogramAsync.Wait();
-                            var response = getDisplayogramAsync.Result;
+                            var getPlanogramsAsync = httpClient.SendAsync(request, HttpCompletionOption.ResponseContentRead);
+                            getPlanogramsAsync.Wait();
+                            var response = getPlanogramsAsync.Result;
                             if (response.IsSuccessStatusCode)
                             {
                                 var readToEndAsync = response.Content.ReadAsStringAsync();
@@ -282,9 +282,9 @@ namespace Service.Middleware
                     {
                         request.Headers.Add("x-api-key", apiKey);
                         if (httpClient == null) httpClient = client;
-                        var getProductsAsync = httpClient.SendAsync(request, HttpCompletionOption.ResponseContentRead);
-                        getProductsAsync.Wait();
-                        var response = getProductsAsync.Result;
+                        var getProductImageAsync = httpClient.SendAsync(request, HttpCompletionOption.ResponseContentRead);
+                        getProductImageAsync.Wait();
+                        var response = getProductImageAsync.Result;
                         if (response.IsSuccessStatusCode)
                         {
                             var readToEndAsync = response.Content.ReadAsStringAsync();
@@ -413,9 +413,9 @@ namespace Service.Middleware
                     {
                         request.Headers.Add("x-api-key", apiKey);
 
-                        var getDisplayogramAsync = client.SendAsync(request, HttpCompletionOption.ResponseContentRead);
-                        getDisplayogramAsync.Wait();
-                        var response = getDisplayogramAsync.Result;
+                        var getPromotionsAsync = client.SendAsync(request, HttpCompletionOption.ResponseContentRead);
+                        getPromotionsAsync.Wait();
+                        var response = getPromotionsAsync.Result;
                         if (response.IsSuccessStatusCode)
                         {
                             var readToEndAsync = response.Content.ReadAsStringAsync();
@@ -473,10 +473,10 @@ namespace Service.Middleware
                     getPingAsync.Wait();
                     var response = getPingAsync.Result;
                     response.EnsureSuccessStatusCode();
-                    var response2 = response.Content.ReadAsStringAsync();
-                    response2.Wait();
+                    var readToEndAsync = response.Content.ReadAsStringAsync();
+                    readToEndAsync.Wait();
 
-                    var result = response2.Result;
+                    var result = readToEndAsync.Result;
                     if (string.Equals(result, "PONG", StringComparison.CurrentCultureIgnoreCase))
                         return true;
                     if (response.StatusCode == System.Net.HttpStatusCode.InternalServerError)
@@ -897,9 +897,9 @@ namespace Service.Middleware
                             request.Content = new StringContent(contentJson, Encoding.UTF8, "application/json");
 
                             if (httpClient == null) httpClient = client;
-                            var getInventoryAsync = httpClient.SendAsync(request, HttpCompletionOption.ResponseContentRead);
-                            getInventoryAsync.Wait();
-                            var response = getInventoryAsync.Result;
+                            var postMetadataAsync = httpClient.SendAsync(request, HttpCompletionOption.ResponseContentRead);
+                            postMetadataAsync.Wait();
+                            var response = postMetadataAsync.Result;
                             if (response.IsSuccessStatusCode)
                             {
                                 result = true;
