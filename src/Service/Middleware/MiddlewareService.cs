@@ -124,10 +124,8 @@ namespace Service.Middleware
             LastAdvertisementUpdate = DateTime.MinValue;
             LastConfigurationUpdate = DateTime.MinValue;
             LastPromotionUpdate = DateTime.MinValue;
-            string sendThreadPauseDuration = configurationService.GetValue(SettingNames.MIDDLEWARE_THREADPAUSEDURATION);
-            string serverErrorCount = configurationService.GetValue(SettingNames.MIDDLEWARE_ERRORCOUNTTOREBOOT);
-            SendingThreadsPauseDuration = int.Parse(sendThreadPauseDuration);
-            MiddlewareErrorCountToReboot = int.Parse(serverErrorCount);
+            SendingThreadsPauseDuration = int.Parse(configurationService.GetValue(SettingNames.MIDDLEWARE_THREADPAUSEDURATION));
+            MiddlewareErrorCountToReboot = int.Parse(configurationService.GetValue(SettingNames.MIDDLEWARE_ERRORCOUNTTOREBOOT));
             client.SendingThreadsPauseDuration = SendingThreadsPauseDuration;
             client.MiddlewareErrorCountToReboot = MiddlewareErrorCountToReboot;
             var displayVal = teamViewerNumber == 0 ? "Not Installed" : teamViewerNumber.ToString("# 000 000 000");
@@ -171,7 +169,7 @@ namespace Service.Middleware
                 StartMiddlewareWorker("Post Sales", salesWorker, configurationService.GetValue(SettingNames.MIDDLEWARE_SENDSALES, 120), RunSales);
                 StartMiddlewareWorker("Post Collections", collectionsWorker, configurationService.GetValue(SettingNames.MIDDLEWARE_SENDCOLLECTIONS, 120), RunPostCollections);
                 StartMiddlewareWorker("Post Messages", alertsWorker, configurationService.GetValue(SettingNames.MIDDLEWARE_SENDMESSAGES, 120), RunPostMessages);
-                StartMiddlewareWorker("Update Advertisements", updateAdvertisementWorker, configurationService.GetValue(SettingNames.MIDDLEWARE_UPDATEADVERTISEMENTS, 3600), RunUpdateUpdateAdvertisements);
+                StartMiddlewareWorker("Update Advertisements", updateAdvertisementWorker, configurationService.GetValue(SettingNames.MIDDLEWARE_UPDATEADVERTISEMENTS, 3600), RunUpdateAdvertisements);
                 StartMiddlewareWorker("Post Reloads", reloadsWorker, configurationService.GetValue(SettingNames.MIDDLEWARE_SENDRELOADS, 120), RunReloads);
                 StartMiddlewareWorker("Update Promotions", updatePromotionsWorker, configurationService.GetValue(SettingNames.MIDDLEWARE_UPDATEPROMOTIONS, 1800), RunUpdatePromotions);
                 StartMiddlewareWorker("Update Metadata", updateMetadataWorker, 600, RunUpdateMetadata);
@@ -286,7 +284,7 @@ namespace Service.Middleware
         }
         private void CleanDatabase()
         {
-            if (((SessionService)sessionService).CurrentActivity == "Ui.Kiosk.IdleActivity")
+            if (sessionService.CurrentActivity == "Ui.Kiosk.IdleActivity")
             {
                 repository.ClearContent();
                 SoftReboot?.Invoke(this, EventArgs.Empty);
@@ -570,16 +568,16 @@ namespace Service.Middleware
                         }
 
                         // Delete the old slots
-                        foreach (PlanogramSlot slot2 in localPlanogramSlots)
+                        foreach (PlanogramSlot oldSlot in localPlanogramSlots)
                         {
-                            PlanogramSlot newLocalPlanogramSlot = repository.GetPlanogramSlot(slot2.SlotNum, false);
+                            PlanogramSlot newLocalPlanogramSlot = repository.GetPlanogramSlot(oldSlot.SlotNum, false);
                             if (newLocalPlanogramSlot == null)
                             {
                                 PlanogramSlot planogram = new PlanogramSlot()
                                 {
                                     Active = false,
-                                    SlotNum = slot2.SlotNum,
-                                    Par = slot2.Par,
+                                    SlotNum = oldSlot.SlotNum,
+                                    Par = oldSlot.Par,
                                     FillDate = DateTime.Now,
                                     ProductCode = string.Empty
                                 };
@@ -808,11 +806,11 @@ namespace Service.Middleware
                     List<Bill> pendingCollections = repository.GetPendingCollections();
                     if (pendingCollections.Any())
                     {
-                        List<CollectionDTO> collections = pendingCollections.GroupBy(p => p.CollectionDate).Select(Collections => new CollectionDTO()
+                        List<CollectionDTO> collections = pendingCollections.GroupBy(p => p.CollectionDate).Select(collection => new CollectionDTO()
                         {
-                            CollectionDateOffset = new DateTimeOffset(Collections.Key.Value),
-                            TransactionId = new DateTimeOffset(Collections.Key.Value).ToUnixTimeSeconds().ToString(),
-                            Denominations = Collections.GroupBy(denom => denom.Denomination).Select(denomGrp => new CollectionDenominationDTO()
+                            CollectionDateOffset = new DateTimeOffset(collection.Key.Value),
+                            TransactionId = new DateTimeOffset(collection.Key.Value).ToUnixTimeSeconds().ToString(),
+                            Denominations = collection.GroupBy(denom => denom.Denomination).Select(denomGrp => new CollectionDenominationDTO()
                             {
                                 Denomination = denomGrp.Key,
                                 Quantity = denomGrp.Count()
@@ -1077,7 +1075,7 @@ namespace Service.Middleware
             }
         }
 
-        public void RunUpdateUpdateAdvertisements(TimeSpan interval)
+        public void RunUpdateAdvertisements(TimeSpan interval)
         {
             while (!cts.IsCancellationRequested)
             {
@@ -1089,7 +1087,7 @@ namespace Service.Middleware
         public void UpdatePromotions()
         {
             ServerError serverError = client.Errors.Where(x => x.ServerErrorName == "GET_PROMOTIONS").FirstOrDefault();
-            if (serverError == null || serverError?.ServerErrorStartTime.AddMinutes(12) < DateTime.Now)
+            if (serverError == null || serverError.ServerErrorStartTime.AddMinutes(12) < DateTime.Now)
             {
                 try
                 {
